@@ -1,0 +1,6 @@
+namespace PhotoDriveViewer.Services;
+
+internal static class FeatureFlags
+{
+    public static readonly bool MapsEnabled = false;
+}

@@ -1,0 +1,11 @@
+namespace PhotoDriveViewer.ViewModels;
+
+public enum ReceivePhase
+{
+    ChoosingDestination,
+    WaitingForPeer,
+    Negotiating,
+    Transferring,
+    Finished,
+    Failed
+}
