@@ -543,8 +543,8 @@ public static partial class MediaScanner
             var geo = directories.OfType<GpsDirectory>().FirstOrDefault()?.GetGeoLocation();
             if (geo is { IsZero: false })
             {
-                lat = geo.Value.Latitude;
-                lon = geo.Value.Longitude;
+                lat = geo.Latitude;
+                lon = geo.Longitude;
             }
 
             if (!hasExifOrientation)
@@ -606,8 +606,8 @@ public static partial class MediaScanner
                     ?.GetGeoLocation();
                 if (geo is { IsZero: false })
                 {
-                    lat = geo.Value.Latitude;
-                    lon = geo.Value.Longitude;
+                    lat = geo.Latitude;
+                    lon = geo.Longitude;
                 }
             }
             catch

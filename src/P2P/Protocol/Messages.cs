@@ -118,3 +118,11 @@ public sealed class SessionEnd
     public SessionEndReason Reason { get; set; }
     public string? Message { get; set; }
 }
+
+/// <summary>A device as it introduces itself: display name, model and stable id.</summary>
+public sealed class DeviceInfoDto
+{
+    public string Name { get; set; } = "";
+    public string Model { get; set; } = "";
+    public string Identifier { get; set; } = "";
+}

@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text.Json;
+using PhotoDriveViewer.Localization;
 using PhotoDriveViewer.P2P.Transport;
 
 namespace PhotoDriveViewer.P2P.Protocol;
@@ -65,4 +66,39 @@ public enum FileAckResult
     Stored,
     ChecksumMismatch,
     WriteFailed
+}
+
+/// <summary>A frame or message that breaks the protocol.</summary>
+public sealed class P2PProtocolException : Exception
+{
+    public P2PProtocolException(string message, Exception? innerException = null)
+        : base(message, innerException)
+    {
+    }
+}
+
+/// <summary>The JSON form of the control messages: camelCase names, enums as camelCase strings.</summary>
+public static class P2PJson
+{
+    private static readonly JsonSerializerOptions Options = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = true,
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
+    };
+
+    public static byte[] Serialize<T>(T value) => JsonSerializer.SerializeToUtf8Bytes(value, Options);
+
+    public static T Deserialize<T>(byte[] payload)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<T>(payload, Options)
+                ?? throw new P2PProtocolException(Loc.Format("error.bad_payload", typeof(T).Name));
+        }
+        catch (JsonException ex)
+        {
+            throw new P2PProtocolException(Loc.Format("error.bad_payload", typeof(T).Name), ex);
+        }
+    }
 }
