@@ -1,8 +1,9 @@
 using System.Runtime.CompilerServices;
+using PhotoDriveViewer.Localization;
 
 namespace PhotoDriveViewer.Tests;
 
-/// <summary>Points the app's data folder (LocalApplicationData on Linux) at a fresh temporary folder.</summary>
+/// <summary>Points the app's data folder (LocalApplicationData on Linux) at a fresh temporary folder, in English.</summary>
 internal static class TestEnvironment
 {
     public static string DataHome { get; private set; } = "";
@@ -12,6 +13,8 @@ internal static class TestEnvironment
     {
         DataHome = NewTempFolder("data");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        LanguagePreference.Save(LanguagePreference.English);
+        Loc.Initialize();
     }
 
     public static string NewTempFolder(string name)

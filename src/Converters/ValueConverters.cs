@@ -50,3 +50,19 @@ public sealed class DayHeaderConverter : IValueConverter
     public object ConvertBack(object? value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+/// <summary>Visible when the value's name is one of the comma-separated names in the parameter.</summary>
+public sealed class NameToVisibilityConverter : IValueConverter
+{
+    public bool Invert { get; set; }
+
+    public object Convert(object? value, Type targetType, object parameter, CultureInfo culture)
+    {
+        var names = (parameter as string ?? "").Split(',', StringSplitOptions.TrimEntries);
+        var match = value is not null && names.Contains(value.ToString());
+        return match != Invert ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    public object ConvertBack(object? value, Type targetType, object parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

@@ -90,6 +90,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private LibraryNameEditor? _nameEditor;
 
+    /// <summary>The receive-from-phone view while it is open.</summary>
+    [ObservableProperty]
+    private ReceiveViewModel? _receive;
+
     /// <summary>The item last double-clicked in the grid.</summary>
     [ObservableProperty]
     private MediaItem? _openedItem;
@@ -198,6 +202,26 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     [RelayCommand]
     private void OpenItem(MediaItem item) => OpenedItem = item;
+
+    [RelayCommand]
+    private void ReceiveFromPhone() => Receive ??= new ReceiveViewModel(Store, library =>
+    {
+        Receive?.Dispose();
+        Receive = null;
+        if (library is not null)
+            ReopenLibrary(library.Id);
+    });
+
+    /// <summary>Shows a library again from scratch, e.g. after photos arrived in it.</summary>
+    private void ReopenLibrary(Guid libraryId)
+    {
+        StopLoading();
+        var destination = SidebarDestination.Library(libraryId);
+        if (Equals(SelectedDestination, destination))
+            OnSelectedDestinationChanged(destination);
+        else
+            SelectedDestination = destination;
+    }
 
     [RelayCommand]
     private void SetLanguage(string id)
@@ -382,6 +406,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
+        Receive?.Dispose();
         StopLoading();
         Store.Dispose();
     }
