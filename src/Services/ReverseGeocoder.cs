@@ -43,7 +43,7 @@ public static class ReverseGeocoder
 
         var lat = latitude.ToString("0.######", CultureInfo.InvariantCulture);
         var lon = longitude.ToString("0.######", CultureInfo.InvariantCulture);
-        var url = $"https://nominatim.openstreetmap.org/reverse?format=jsonv2&lat={lat}&lon={lon}&zoom=10&addressdetails=1";
+        var url = WithServerSetting($"https://nominatim.openstreetmap.org/reverse?format=jsonv2&lat={lat}&lon={lon}&zoom=10&addressdetails=1");
 
         try
         {
@@ -73,6 +73,17 @@ public static class ReverseGeocoder
             // 离线或网络异常：保持 null，不写入回退字符串（Req 20.7）。
             return null;
         }
+    }
+
+    /// <summary>
+    /// The environment variable PHOTODRIVEVIEWER_GEOCODER_URL, when set, replaces the scheme, host and
+    /// port of the address (a local Nominatim stand-in, say); path and query stay.
+    /// </summary>
+    private static string WithServerSetting(string url)
+    {
+        if (!Uri.TryCreate(Environment.GetEnvironmentVariable("PHOTODRIVEVIEWER_GEOCODER_URL"), UriKind.Absolute, out var server))
+            return url;
+        return new UriBuilder(url) { Scheme = server.Scheme, Host = server.Host, Port = server.Port }.Uri.ToString();
     }
 
     private static string? GetString(JsonElement obj, string name)

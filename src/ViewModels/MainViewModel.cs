@@ -94,9 +94,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private ReceiveViewModel? _receive;
 
-    /// <summary>The item last double-clicked in the grid.</summary>
+    /// <summary>The detail view of the item double-clicked in the grid, while it is open.</summary>
     [ObservableProperty]
-    private MediaItem? _openedItem;
+    private DetailViewModel? _detail;
 
     public static IReadOnlyList<MediaItem> Filter(IEnumerable<MediaItem> items, MediaListFilter filter) =>
         items.Where(item => filter switch
@@ -201,7 +201,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void SetZoom(GridZoomLevel level) => Zoom = level;
 
     [RelayCommand]
-    private void OpenItem(MediaItem item) => OpenedItem = item;
+    private void OpenItem(MediaItem item)
+    {
+        if (_loadedLibraryId is { } libraryId)
+            Detail = new DetailViewModel(item, libraryId, () => Detail = null);
+    }
 
     [RelayCommand]
     private void ReceiveFromPhone() => Receive ??= new ReceiveViewModel(Store, library =>
