@@ -1,3 +1,4 @@
+using PhotoDriveViewer.Localization;
 using PhotoDriveViewer.Models;
 using PhotoDriveViewer.Services;
 using PhotoDriveViewer.ViewModels;
@@ -134,6 +135,23 @@ public class MainViewModelTests
         Assert.Single(vm.Items);
         Assert.NotNull(vm.Notice);
         Assert.False(LibrarySessionCache.TryGet(library.Id, out _));
+    }
+
+    [Fact]
+    public void TheChosenLanguageIsSavedForTheNextStart()
+    {
+        using var vm = new MainViewModel();
+        try
+        {
+            vm.SetLanguageCommand.Execute(LanguagePreference.TraditionalChinese);
+            Assert.Equal(Loc.Text("notice.language_restart"), vm.Notice);
+            LanguagePreference.Load();
+            Assert.Equal(LanguagePreference.TraditionalChinese, LanguagePreference.Saved);
+        }
+        finally
+        {
+            LanguagePreference.Save(LanguagePreference.English);
+        }
     }
 
     private static IReadOnlyList<MediaItem> Open(MainViewModel vm, SidebarDestination destination)

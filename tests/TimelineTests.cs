@@ -3,6 +3,7 @@ using PhotoDriveViewer.Models;
 
 namespace PhotoDriveViewer.Tests;
 
+[Collection("AppData")]
 public class TimelineTests
 {
     [Fact]
