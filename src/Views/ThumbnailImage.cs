@@ -16,7 +16,11 @@ public sealed class ThumbnailImage : Image
 
     public ThumbnailImage()
     {
-        Loaded += (_, _) => ThumbnailProvider.Shared.PathInvalidated += OnPathInvalidated;
+        Loaded += (_, _) =>
+        {
+            ThumbnailProvider.Shared.PathInvalidated -= OnPathInvalidated;
+            ThumbnailProvider.Shared.PathInvalidated += OnPathInvalidated;
+        };
         Unloaded += (_, _) =>
         {
             ThumbnailProvider.Shared.PathInvalidated -= OnPathInvalidated;
