@@ -356,7 +356,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var blocking = items.Count <= ThumbnailPreheater.BlockingItemLimit;
         try
         {
-            ReportStep("status.thumbnails", ThumbnailPreheater.CountCached(items), items.Count, token);
+            // Only a small library waits for its thumbnails; a large one is not stat'ed here on the UI thread.
+            if (blocking)
+                ReportStep("status.thumbnails", ThumbnailPreheater.CountCached(items), items.Count, token);
             IsPreparingThumbnails = blocking;
             var progress = new Progress<(int done, int total, int cachedAlready)>(p =>
                 ReportStep("status.thumbnails", p.cachedAlready + p.done, p.cachedAlready + p.total, token));
