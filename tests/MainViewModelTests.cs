@@ -86,6 +86,9 @@ public class MainViewModelTests
             id = library.Id;
             vm.SelectedDestination = SidebarDestination.Library(id);
             await vm.LoadTask;
+            // The junk step ran: nothing it touched may fail in a finalizer and abort the process.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
 
             Assert.Equal(new[] { new DateTime(2024, 5, 1), new DateTime(2023, 1, 5) }, vm.Sections.Select(s => s.Day));
             Assert.Equal(new[] { "IMG_0002.jpg", "IMG_0001.jpg", "VID_20230105_101010.mp4" }, Names(vm.Items));

@@ -24,7 +24,7 @@ internal static class PersonPresenceDetector
     {
         get
         {
-            try { return _supported ??= FaceDetector.IsSupported; }
+            try { return _supported ??= OperatingSystem.IsWindows() && FaceDetector.IsSupported; }
             catch { _supported = false; return false; }
         }
     }
