@@ -61,6 +61,7 @@ public class DetailTests
             true => (200, """{"address":{"country":"X","province":"P","region":"R","municipality":"M","county":"C"}}"""),
             false when query.Contains("lat=2&") => (200, """{"address":{"region":"R","city_district":"D"}}"""),
             false when query.Contains("lat=3&") => (200, """{"address":{"road":"Main Street"}}"""),
+            false when query.Contains("lat=5&") => Task.Delay(TimeSpan.FromSeconds(11)).ContinueWith(_ => (200, "{}")).Result,
             _ => (500, "{}")
         });
 
@@ -73,6 +74,9 @@ public class DetailTests
         Assert.Null(await ReverseGeocoder.LookupAsync(91, 10));
         Assert.Null(await ReverseGeocoder.LookupAsync(0, 0));
         Assert.Equal(4, geocoder.Requests.Count);
+
+        // A server that does not answer within the client's 10 seconds gives null as well.
+        Assert.Null(await ReverseGeocoder.LookupAsync(5, 10));
     }
 
     /// <summary>A Nominatim-shaped server on loopback, reached through PHOTODRIVEVIEWER_GEOCODER_URL.</summary>

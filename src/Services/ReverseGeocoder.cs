@@ -64,7 +64,7 @@ public static class ReverseGeocoder
             if (country is null && province is null && city is null) return null;
             return new PlaceLabel(country, province, city);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
