@@ -60,12 +60,12 @@ public static class MediaOrientation
         return orientation switch
         {
             1 => 6,
-            2 => 5,
+            2 => 7,
             3 => 8,
-            4 => 7,
-            5 => 4,
+            4 => 5,
+            5 => 2,
             6 => 3,
-            7 => 2,
+            7 => 4,
             8 => 1,
             _ => 6
         };
@@ -353,9 +353,9 @@ public static class MediaOrientation
                 2 => Flip(source, flipX: true, flipY: false),
                 3 => ApplyRotate(source, 180),
                 4 => Flip(source, flipX: false, flipY: true),
-                5 => Flip(ApplyRotate(source, 270), flipX: true, flipY: false),
+                5 => Flip(ApplyRotate(source, 90), flipX: true, flipY: false),
                 6 => ApplyRotate(source, 90),
-                7 => Flip(ApplyRotate(source, 90), flipX: true, flipY: false),
+                7 => Flip(ApplyRotate(source, 270), flipX: true, flipY: false),
                 8 => ApplyRotate(source, 270),
                 _ => source
             };

@@ -132,10 +132,10 @@ internal static class PersonPresenceDetector
         uint maxDim = Math.Max(w, h);
         if (maxDim > maxEdge)
         {
-            // Ratio-preserving, shrink-only.
+            // Ratio-preserving, shrink-only. The scale acts on the stored axes, before the EXIF turn.
             double scale = (double)maxEdge / maxDim;
-            transform.ScaledWidth  = Math.Max(1u, (uint)Math.Round(w * scale));
-            transform.ScaledHeight = Math.Max(1u, (uint)Math.Round(h * scale));
+            transform.ScaledWidth  = Math.Max(1u, (uint)Math.Round(decoder.PixelWidth * scale));
+            transform.ScaledHeight = Math.Max(1u, (uint)Math.Round(decoder.PixelHeight * scale));
             transform.InterpolationMode = BitmapInterpolationMode.Linear;
         }
 

@@ -198,6 +198,12 @@ public static class PhotoFileRotator
     /// </summary>
     private static void RotatePixelsClockwise90AndSave(string path)
     {
+        // 只重编码第一帧：动图 GIF 或多页 TIFF 覆写后会丢掉其余帧，因此不旋转。
+        if (FrameCount(path) > 1)
+        {
+            throw new InvalidOperationException(Loc.Text("rotate.unsupported"));
+        }
+
         var decoded = DecodeFullOriented(path) ?? throw new InvalidOperationException(Loc.Text("rotate.unreadable"));
         var rotatedTransform = MediaOrientation.ApplyRotationDegrees(decoded, 90);
         if (rotatedTransform is not BitmapSource bitmapSource)
@@ -297,6 +303,19 @@ public static class PhotoFileRotator
         catch
         {
             return null;
+        }
+    }
+
+    private static int FrameCount(string path)
+    {
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames.Count;
+        }
+        catch
+        {
+            return 1; // 读不出时由解码步骤报告“无法读取”。
         }
     }
 
