@@ -443,7 +443,7 @@ public static partial class MediaScanner
                     : MediaOrientation.VideoDegreesFromPhotoOrientation(meta.Orientation),
                 FileSize = entry.FileSize,
                 LastWriteUtcTicks = entry.LastWriteUtcTicks,
-                MetadataComplete = true,
+                MetadataComplete = meta.Complete,
                 CameraMake = meta.Make,
                 CameraModel = meta.Model,
                 Software = meta.Software,
@@ -484,7 +484,8 @@ public static partial class MediaScanner
         string? Make,
         string? Model,
         string? Software,
-        bool HasExposureParams);
+        bool HasExposureParams,
+        bool Complete = true);
 
     private static PhotoMeta ReadPhotoMetadata(string path)
     {
@@ -551,6 +552,11 @@ public static partial class MediaScanner
                 orientation = MediaOrientation.ReadPhotoOrientation(path);
 
             return new PhotoMeta(date, lat, lon, orientation, make, model, software, hasExposure);
+        }
+        catch (IOException)
+        {
+            // A read error (a drive unplugged, a file in use) leaves the item to be read again.
+            return new PhotoMeta(null, null, null, 1, null, null, null, false, Complete: false);
         }
         catch
         {

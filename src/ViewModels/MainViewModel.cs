@@ -362,7 +362,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             IsPreparingThumbnails = blocking;
             var progress = new Progress<(int done, int total, int cachedAlready)>(p =>
                 ReportStep("status.thumbnails", p.cachedAlready + p.done, p.cachedAlready + p.total, token));
-            var run = ThumbnailPreheater.Shared.RunAsync(libraryId, items, ThumbnailPreheater.GridPixelSize, progress, token);
+            // A large library's run goes on behind the grid after the status is cleared, so it reports none.
+            var run = ThumbnailPreheater.Shared.RunAsync(libraryId, items, ThumbnailPreheater.GridPixelSize, blocking ? progress : null, token);
             if (blocking)
                 await run;
             else

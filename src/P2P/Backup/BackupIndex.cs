@@ -19,14 +19,16 @@ public sealed class BackupIndex : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(databasePath)!);
         _connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString());
         _connection.Open();
-        using (var pragma = _connection.CreateCommand())
+        try
         {
-            pragma.CommandText = @"PRAGMA journal_mode=WAL;";
-            pragma.ExecuteNonQuery();
-        }
-        using (var command = _connection.CreateCommand())
-        {
-            command.CommandText = @"CREATE TABLE IF NOT EXISTS backup_records (
+            using (var pragma = _connection.CreateCommand())
+            {
+                pragma.CommandText = @"PRAGMA journal_mode=WAL;";
+                pragma.ExecuteNonQuery();
+            }
+            using (var command = _connection.CreateCommand())
+            {
+                command.CommandText = @"CREATE TABLE IF NOT EXISTS backup_records (
     local_identifier TEXT PRIMARY KEY,
     original_filename TEXT NOT NULL,
     file_size INTEGER NOT NULL,
@@ -37,10 +39,16 @@ public sealed class BackupIndex : IDisposable
 );
 CREATE INDEX IF NOT EXISTS idx_original_filename
 ON backup_records(original_filename);";
-            command.ExecuteNonQuery();
-        }
+                command.ExecuteNonQuery();
+            }
 
-        LoadExisting();
+            LoadExisting();
+        }
+        catch
+        {
+            _connection.Dispose();
+            throw;
+        }
     }
 
     /// <summary>O(1) skip check: matches either the local identifier or the filename.</summary>

@@ -78,7 +78,9 @@ public sealed class ReceiveSession
             final = Failure(P2PFailureKind.Generic, ex.Message);
         }
 
-        try { await _sink.FinishSessionAsync(_sessionID, reason).ConfigureAwait(false); } catch { }
+        try { await _sink.FinishSessionAsync(_sessionID, reason).ConfigureAwait(false); }
+        catch (Exception ex) when (reason == SessionEndReason.Completed) { final = Failure(P2PFailureKind.Generic, ex.Message); }
+        catch { }
         try { await _stream.CloseAsync().ConfigureAwait(false); } catch { }
         Raise(final);
     }
