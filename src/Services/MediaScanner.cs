@@ -553,14 +553,10 @@ public static partial class MediaScanner
 
             return new PhotoMeta(date, lat, lon, orientation, make, model, software, hasExposure);
         }
-        catch (IOException)
+        catch (Exception ex)
         {
             // A read error (a drive unplugged, a file in use) leaves the item to be read again.
-            return new PhotoMeta(null, null, null, 1, null, null, null, false, Complete: false);
-        }
-        catch
-        {
-            return new PhotoMeta(null, null, null, 1, null, null, null, false);
+            return new PhotoMeta(null, null, null, 1, null, null, null, false, Complete: ex is not IOException);
         }
     }
 
