@@ -243,9 +243,9 @@ ON CONFLICT(path) DO UPDATE SET
                 clear.ExecuteNonQuery();
                 transaction.Commit();
             }
-        }
 
-        UpsertMany(items);
+            UpsertMany(items);
+        }
     }
 
     // Column order must match LoadAll SELECT.
