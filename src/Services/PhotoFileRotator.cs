@@ -13,7 +13,7 @@ public static class PhotoFileRotator
         (SupportsMetadata(item.Path) || SupportsPixelRewrite(item.Path));
 
     /// <summary>
-    /// 明确不支持写入 EXIF 方向、只能靠像素旋转覆盖的格式。用于 UI 隐藏旋转按钮（Req 21.10）。
+    /// 明确不支持写入 EXIF 方向、只能靠像素旋转覆盖的格式。用于 UI 隐藏旋转按钮。
     /// 注意：BMP 可通过像素旋转覆盖，因此不在此列。
     /// </summary>
     public static bool IsUnsupportedRotateFormat(MediaItem? item) =>
@@ -134,7 +134,7 @@ public static class PhotoFileRotator
            || TryWriteOrientationTagLib(path, orientation);
 
     /// <summary>
-    /// WIC 就地改写 EXIF 方向。§21.A.7：**禁止 WriteableBitmap.PixelBuffer / RenderTargetBitmap**。
+    /// WIC 就地改写 EXIF 方向，不经 WriteableBitmap / RenderTargetBitmap 重绘像素。
     /// </summary>
     private static bool TryWriteOrientationInPlace(string path, int orientation)
     {
@@ -297,7 +297,7 @@ public static class PhotoFileRotator
 
             if (!frame.IsFrozen) frame.Freeze();
             if (MediaOrientation.ApplyExifOrientation(frame, quarter) is not BitmapSource oriented) return null;
-            // §21.A.7 flatten：先物化入克隆切断 WIC 源链，再由调用方旋转 → 编码。
+            // 先物化入克隆切断 WIC 源链，再由调用方旋转 → 编码。
             return BitmapFlatten.Materialize(oriented);
         }
         catch

@@ -7,7 +7,7 @@ using PhotoDriveViewer.Models;
 namespace PhotoDriveViewer.Services;
 
 /// <summary>
-/// 坐标 → 行政区划（Req 20.7 / 20.8）。注意必须是把坐标解析成行政区的地理编码，而不是坐标格式化器。
+/// 坐标 → 行政区划。注意必须是把坐标解析成行政区的地理编码，而不是坐标格式化器。
 /// 使用 Nominatim 公共端点，本机 HttpClient 常驻；失败、超时或 offline 视为尚未解析，返回 null。
 /// </summary>
 public static class ReverseGeocoder
@@ -26,7 +26,7 @@ public static class ReverseGeocoder
     /// <summary>反向地理编码结果：国家 / 省 / 市。</summary>
     public sealed record PlaceLabel(string? Country, string? Province, string? City)
     {
-        /// <summary>存储与展示格式；本地化由展示层在读取时做（Req 20.10）。</summary>
+        /// <summary>存储与展示格式；本地化由展示层在读取时做。</summary>
         public string Format()
         {
             var parts = new List<string>(3);
@@ -70,7 +70,7 @@ public static class ReverseGeocoder
         }
         catch
         {
-            // 离线或网络异常：保持 null，不写入回退字符串（Req 20.7）。
+            // 离线或网络异常：保持 null，不写入回退字符串。
             return null;
         }
     }

@@ -8,7 +8,7 @@ namespace PhotoDriveViewer.Services;
 
 /// <summary>
 /// Reads Windows Shell thumbnails from the actual file path. Useful for video
-/// and filters that do not expose an embedded preview consistently. §21.C.1：
+/// and filters that do not expose an embedded preview consistently.
 /// 依赖 STA，由 <see cref="StaWorkQueue.Shell"/> 承载。
 /// </summary>
 internal static class ShellThumbnailExtractor

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace PhotoDriveViewer.Services;
 
 /// <summary>
-/// §21.C.2：专用 STA 线程池。
+/// 专用 STA 线程池。
 /// <para>
 /// • Decode 池：缩略图上限解码（~6 线程、BelowNormal）。避免 <see cref="System.Threading.Tasks.Task.Run(System.Action)"/>
 /// 默认 MTA 线程池跑 WIC 阻塞 → 与 UI 争抢组件锁。<br/>
