@@ -182,7 +182,7 @@ public static partial class MediaScanner
             foreach (var item in list)
             {
                 item.IsJunk = false;
-                item.JunkClassifierVersion = 7;
+                item.JunkClassifierVersion = JunkPhotoClassifier.Version;
             }
 
             return list;
@@ -214,7 +214,7 @@ public static partial class MediaScanner
         foreach (var item in list.Where(x => x.Kind != MediaKind.Photo))
         {
             item.IsJunk = false;
-            item.JunkClassifierVersion = 7;
+            item.JunkClassifierVersion = JunkPhotoClassifier.Version;
         }
 
         var junkIndices = list
@@ -248,7 +248,7 @@ public static partial class MediaScanner
                     // Keep heuristic junk on vision failure.
                 }
 
-                item.JunkClassifierVersion = 7;
+                item.JunkClassifierVersion = JunkPhotoClassifier.Version;
                 scanned++;
                 if (scanned % 8 == 0 || scanned == junkIndices.Count)
                     progress?.Report((photoCount + scanned, totalSteps));
@@ -259,7 +259,7 @@ public static partial class MediaScanner
         else
         {
             foreach (var index in junkIndices)
-                list[index].JunkClassifierVersion = 7;
+                list[index].JunkClassifierVersion = JunkPhotoClassifier.Version;
             progress?.Report((totalSteps, totalSteps));
         }
 

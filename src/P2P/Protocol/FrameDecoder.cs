@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using PhotoDriveViewer.Localization;
 
 namespace PhotoDriveViewer.P2P.Protocol;
@@ -21,7 +20,7 @@ public sealed class FrameDecoder
     private int _readOffset;
 
     /// <param name="maximumFrameByteCount">Default 8 MiB.</param>
-    public FrameDecoder(int maximumFrameByteCount = 8 * 1024 * 1024)
+    public FrameDecoder(int maximumFrameByteCount = SessionConfiguration.DefaultMaximumFrameByteCount)
     {
         _maximumFrameByteCount = maximumFrameByteCount;
     }
@@ -46,7 +45,7 @@ public sealed class FrameDecoder
         frame = default;
 
         var pending = _length - _readOffset;
-        if (pending < 4)
+        if (pending < Framing.LengthPrefixByteCount)
         {
             CompactIfNeeded();
             return false;
@@ -59,24 +58,24 @@ public sealed class FrameDecoder
             (_buffer[lengthOffset + 2] << 8) |
             _buffer[lengthOffset + 3];
 
-        if (frameLength < 1)
+        if (frameLength < Framing.HeaderByteCount)
             throw new P2PProtocolException(Loc.Text("error.empty_frame"));
         if (frameLength > _maximumFrameByteCount)
             throw new P2PProtocolException(
                 Loc.Format("error.frame_too_large", frameLength, _maximumFrameByteCount));
 
-        var totalFrameSize = 4 + frameLength; // 4-byte length prefix + body
+        var totalFrameSize = Framing.LengthPrefixByteCount + frameLength; // 4-byte length prefix + body
         if (pending < totalFrameSize)
         {
             CompactIfNeeded();
             return false;
         }
 
-        var bodyStart = lengthOffset + 4;
+        var bodyStart = lengthOffset + Framing.LengthPrefixByteCount;
         var type = _buffer[bodyStart];
 
-        var payloadStart = bodyStart + 1;
-        var payloadLength = frameLength - 1;
+        var payloadStart = bodyStart + Framing.HeaderByteCount;
+        var payloadLength = frameLength - Framing.HeaderByteCount;
         var payload = new byte[payloadLength];
         if (payloadLength > 0)
             Buffer.BlockCopy(_buffer, payloadStart, payload, 0, payloadLength);
