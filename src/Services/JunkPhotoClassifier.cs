@@ -54,10 +54,10 @@ public static partial class JunkPhotoClassifier
             if (LooksLikePhoneScreenshotSize(width, height)) return true;
 
             // 同时满足相机尺寸 + 文件体积 + 常见格式时视为相机原图，不算垃圾
-            var likeLiveCameraOriginal = LooksLikePhoneCameraCaptureSize(width, height)
+            var looksLikeCameraOriginal = LooksLikePhoneCameraCaptureSize(width, height)
                 && item.FileSize >= MinCameraCaptureFileBytes
                 && ext is "jpg" or "jpeg" or "heic" or "heif" or "png";
-            if (likeLiveCameraOriginal) return false;
+            if (looksLikeCameraOriginal) return false;
         }
 
         // 元数据尚未扫描完成时不做「只有特征、没别的」的临时判定，避免相机原图在扫描过程中被藏起

@@ -167,7 +167,7 @@ public static partial class MediaScanner
         IProgress<(int Done, int Total)>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        var list = items.Select(by => by.Clone()).ToList();
+        var list = items.Select(item => item.Clone()).ToList();
         var pending = list.Select((item, index) => (item, index))
             .Where(x => x.item.Kind == MediaKind.Photo)
             .ToList();
@@ -345,14 +345,14 @@ public static partial class MediaScanner
 
     private static List<Entry> PairLivePhotos(IReadOnlyList<FileProbe> probes)
     {
-        var photoJpg = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var photoKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var filesByPath = new Dictionary<string, FileProbe>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var probe in probes)
         {
             filesByPath[probe.Path] = probe;
             if (MediaFormat.KindFor(probe.Path) == MediaKind.Photo)
-                photoJpg.Add(PairKey(probe.Path));
+                photoKeys.Add(PairKey(probe.Path));
         }
 
         var movByBase = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -361,7 +361,7 @@ public static partial class MediaScanner
             var path = probe.Path;
             if (!path.EndsWith(".mov", StringComparison.OrdinalIgnoreCase)) continue;
             var key = PairKey(path);
-            if (!photoJpg.Contains(key)) continue;
+            if (!photoKeys.Contains(key)) continue;
             movByBase[key] = path;
         }
 
@@ -454,7 +454,7 @@ public static partial class MediaScanner
         }
 
         var video = ReadVideoMetadata(entry.Path);
-        var ivRotation = MediaOrientation.ReadVideoRotationDegreesFast(entry.Path);
+        var rotation = MediaOrientation.ReadVideoRotationDegreesFast(entry.Path);
 
         return new MediaItem
         {
@@ -467,7 +467,7 @@ public static partial class MediaScanner
             Latitude = video.Latitude,
             Longitude = video.Longitude,
             Orientation = 1,
-            RotationDegrees = MediaOrientation.ToVideoDisplayDegrees(ivRotation),
+            RotationDegrees = MediaOrientation.ToVideoDisplayDegrees(rotation),
             FileSize = entry.FileSize,
             LastWriteUtcTicks = entry.LastWriteUtcTicks,
             MetadataComplete = true,

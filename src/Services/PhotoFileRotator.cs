@@ -85,7 +85,7 @@ public static class PhotoFileRotator
             // EXIF 写入失败时退化为有损像素重写（仅支持像素重写的格式）。
             if (!SupportsPixelRewrite(path))
             {
-                throw new InvalidOperationException(Loc.Text("rotate.imageio_failed"));
+                throw new InvalidOperationException(Loc.Text("rotate.metadata_failed"));
             }
         }
 
@@ -293,10 +293,10 @@ public static class PhotoFileRotator
             if (decoder.Frames.Count == 0) return null;
             BitmapSource frame = decoder.Frames[0];
             var exif = MediaOrientation.ReadPhotoOrientation(path);
-            var quarter = MediaOrientation.ResolveEffectiveOrientation(frame, exif);
+            var effective = MediaOrientation.ResolveEffectiveOrientation(frame, exif);
 
             if (!frame.IsFrozen) frame.Freeze();
-            if (MediaOrientation.ApplyExifOrientation(frame, quarter) is not BitmapSource oriented) return null;
+            if (MediaOrientation.ApplyExifOrientation(frame, effective) is not BitmapSource oriented) return null;
             // 先物化入克隆切断 WIC 源链，再由调用方旋转 → 编码。
             return BitmapFlatten.Materialize(oriented);
         }

@@ -14,10 +14,10 @@ public sealed class SessionConfiguration
     /// <summary>Frame cap accepted for each received binary message.</summary>
     public int MaximumFrameByteCount { get; init; } = DefaultMaximumFrameByteCount;
 
-    /// <summary>Asset entries per <see cref="AssetBatchMessage"/>.</summary>
+    /// <summary>Asset entries per <see cref="ManifestBatchMessage"/>.</summary>
     public int ManifestBatchSize { get; init; } = 500;
 
-    /// <summary>Identifiers per <see cref="SkipListMessage"/>.</summary>
+    /// <summary>Identifiers per <see cref="SkipListBatchMessage"/>.</summary>
     public int SkipListBatchSize { get; init; } = 5000;
 
     /// <summary>Maximum attempts for one file before it is rejected.</summary>

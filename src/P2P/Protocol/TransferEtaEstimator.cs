@@ -37,7 +37,7 @@ public sealed class TransferEtaEstimator
         var time = now ?? DateTime.UtcNow;
         RecordSample(progress, time);
         string? candidate =
-            IsWarmedUp(progress, time) && RemainingSeconds(progress) is { } remaining
+            IsWarmedUp(progress, time) && RemainingTime(progress) is { } remaining
                 ? Phrase(remaining)
                 : null;
         // If no estimate exists yet, keep the previous label (or stay blank).
@@ -167,7 +167,7 @@ public sealed class TransferEtaEstimator
         return Math.Min(WarmupBytes, Math.Max(MinimumWarmupBytes, oneQuarter));
     }
 
-    private TimeSpan? RemainingSeconds(TransferProgress progress)
+    private TimeSpan? RemainingTime(TransferProgress progress)
     {
         // A complete byte phase is 0; otherwise prefer byte-rate vs remaining bytes,
         // then fall back to the asset rate.
@@ -199,7 +199,7 @@ public sealed class TransferEtaEstimator
     private const long WarmupBytes = 2 * 1024 * 1024;
     private const long MinimumWarmupBytes = 256 * 1024;
     // Minimum byte rate for a byte-based estimate. Tiny libraries still reach the asset
-    // fallback inside RemainingSeconds.
+    // fallback inside RemainingTime.
     private const double MinimumSpeedBytesPerSecond = 2 * 1024;
 
     /// <summary>Minimum time between changes of the displayed phrase.</summary>
