@@ -13,29 +13,28 @@ internal static class BitmapFlatten
     {
         if (source == null) throw new ArgumentNullException(nameof(source));
 
-        var bitmap = source;
-        var longest = Math.Max(bitmap.PixelWidth, bitmap.PixelHeight);
+        var longest = Math.Max(source.PixelWidth, source.PixelHeight);
         if (maxEdge is > 0 and var cap && longest > cap)
         {
             var scale = cap / (double)longest;
-            var width = Math.Max(1, (int)Math.Round(bitmap.PixelWidth * scale));
-            var height = Math.Max(1, (int)Math.Round(bitmap.PixelHeight * scale));
-            return RenderCopy(bitmap, width, height);
+            var width = Math.Max(1, (int)Math.Round(source.PixelWidth * scale));
+            var height = Math.Max(1, (int)Math.Round(source.PixelHeight * scale));
+            return RenderCopy(source, width, height);
         }
 
-        if (bitmap is WriteableBitmap writeable && bitmap.IsFrozen)
+        if (source is WriteableBitmap writeable && source.IsFrozen)
             return writeable;
 
         try
         {
-            var managed = new WriteableBitmap(bitmap);
+            var managed = new WriteableBitmap(source);
             if (managed.CanFreeze)
                 managed.Freeze();
             return managed;
         }
         catch
         {
-            return RenderCopy(bitmap, bitmap.PixelWidth, bitmap.PixelHeight);
+            return RenderCopy(source, source.PixelWidth, source.PixelHeight);
         }
     }
 

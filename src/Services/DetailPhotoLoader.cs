@@ -81,5 +81,5 @@ public static class DetailPhotoLoader
     }
 
     private static bool IsAcceptable(ImageSource? image)
-        => image is BitmapSource { PixelWidth: var w, PixelHeight: var h } && (Math.Max(w, h) is var longest) && longest >= MinAcceptableEdge;
+        => image is BitmapSource { PixelWidth: var w, PixelHeight: var h } && Math.Max(w, h) >= MinAcceptableEdge;
 }

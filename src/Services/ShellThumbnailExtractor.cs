@@ -49,13 +49,12 @@ internal static class ShellThumbnailExtractor
         }
 
         pixelSize = Math.Clamp(pixelSize, 32, 1024);
-        var size = pixelSize;
 
         return StaWorkQueue.Shell.RunAsync(() =>
         {
             try
             {
-                return GetThumbnailCore(path, size);
+                return GetThumbnailCore(path, pixelSize);
             }
             catch
             {
