@@ -1,31 +1,35 @@
+using System.Windows;
+using System.Windows.Threading;
+using PhotoDriveViewer.Localization;
+
 namespace PhotoDriveViewer
 {
-    public partial class App : global::System.Windows.Application
+    public partial class App : Application
     {
         public App()
         {
-            PhotoDriveViewer.Localization.Loc.Initialize();
+            Loc.Initialize();
             DispatcherUnhandledException += OnDispatcherUnhandledException;
-            global::System.AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
         }
 
         private static void OnDispatcherUnhandledException(object sender,
-            System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+            DispatcherUnhandledExceptionEventArgs e)
         {
-            System.Windows.MessageBox.Show(
-                PhotoDriveViewer.Localization.Loc.Format("error.app", e.Exception.GetType().Name, e.Exception.Message, e.Exception.StackTrace),
-                PhotoDriveViewer.Localization.Loc.Text("app.name"),
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            MessageBox.Show(
+                Loc.Format("error.app", e.Exception.GetType().Name, e.Exception.Message, e.Exception.StackTrace),
+                Loc.Text("app.name"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
             e.Handled = true;
         }
 
-        private static void OnUnhandledException(object sender, System.UnhandledExceptionEventArgs e)
+        private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if (e.ExceptionObject is not System.Exception ex) return;
-            System.Windows.MessageBox.Show(
-                PhotoDriveViewer.Localization.Loc.Format("error.fatal", ex.GetType().Name, ex.Message, ex.StackTrace),
-                PhotoDriveViewer.Localization.Loc.Text("app.name"),
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            if (e.ExceptionObject is not Exception ex) return;
+            MessageBox.Show(
+                Loc.Format("error.fatal", ex.GetType().Name, ex.Message, ex.StackTrace),
+                Loc.Text("app.name"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Windows.Markup;
@@ -14,8 +15,8 @@ public static class Loc
 
     public static string LanguageId { get; private set; } = "en";
 
-    public static System.Globalization.CultureInfo Culture { get; private set; } =
-        System.Globalization.CultureInfo.GetCultureInfo("en");
+    public static CultureInfo Culture { get; private set; } =
+        CultureInfo.GetCultureInfo("en");
 
     /// <summary>Accept-Language 形式的语言提示。</summary>
     public static string AcceptLanguage { get; private set; } = "en";
@@ -33,9 +34,9 @@ public static class Loc
             : LanguagePreference.Saved;
         Culture = LanguageId switch
         {
-            "zh-Hans" => System.Globalization.CultureInfo.GetCultureInfo("zh-CN"),
-            "zh-Hant" => System.Globalization.CultureInfo.GetCultureInfo("zh-TW"),
-            _ => System.Globalization.CultureInfo.GetCultureInfo("en")
+            "zh-Hans" => CultureInfo.GetCultureInfo("zh-CN"),
+            "zh-Hant" => CultureInfo.GetCultureInfo("zh-TW"),
+            _ => CultureInfo.GetCultureInfo("en")
         };
         AcceptLanguage = LanguageId switch
         {
@@ -44,8 +45,8 @@ public static class Loc
             _ => "en"
         };
 
-        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = Culture;
-        System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = Culture;
+        CultureInfo.DefaultThreadCurrentCulture = Culture;
+        CultureInfo.DefaultThreadCurrentUICulture = Culture;
         Thread.CurrentThread.CurrentCulture = Culture;
         Thread.CurrentThread.CurrentUICulture = Culture;
 
@@ -82,8 +83,8 @@ public static class Loc
 
     private static string ResolveLanguageId()
     {
-        for (var culture = System.Globalization.CultureInfo.CurrentUICulture;
-             culture is not null && !Equals(culture, System.Globalization.CultureInfo.InvariantCulture);
+        for (var culture = CultureInfo.CurrentUICulture;
+             culture is not null && !Equals(culture, CultureInfo.InvariantCulture);
              culture = culture.Parent)
         {
             var name = culture.Name;

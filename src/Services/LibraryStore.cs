@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Management;
 using System.Text.Json;
 using Microsoft.Win32;
 using PhotoDriveViewer.Localization;
@@ -13,7 +14,7 @@ public sealed partial class LibraryStore : ObservableObject, IDisposable
 {
     private readonly string _storePath;
     private readonly HashSet<Guid> _unavailableIds = new();
-    private System.Management.ManagementEventWatcher? _volumeWatcher;
+    private ManagementEventWatcher? _volumeWatcher;
 
     public ObservableCollection<PhotoLibrary> Libraries { get; } = new();
 
@@ -181,8 +182,8 @@ public sealed partial class LibraryStore : ObservableObject, IDisposable
     {
         try
         {
-            var query = new System.Management.WqlEventQuery("SELECT * FROM Win32_VolumeChangeEvent");
-            _volumeWatcher = new System.Management.ManagementEventWatcher(query);
+            var query = new WqlEventQuery("SELECT * FROM Win32_VolumeChangeEvent");
+            _volumeWatcher = new ManagementEventWatcher(query);
             _volumeWatcher.EventArrived += (_, _) =>
                 System.Windows.Application.Current?.Dispatcher.Invoke(RefreshAvailability);
             _volumeWatcher.Start();

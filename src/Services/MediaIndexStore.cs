@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using PhotoDriveViewer.Models;
 
@@ -174,7 +175,7 @@ ON CONFLICT(path) DO UPDATE SET
                 pKind.Value = (int)item.Kind;
                 pLive.Value = item.IsLivePhoto ? 1 : 0;
                 pLiveVid.Value = (object?)item.LiveVideoPath ?? DBNull.Value;
-                pCapture.Value = item.CaptureDate.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+                pCapture.Value = item.CaptureDate.ToString("o", CultureInfo.InvariantCulture);
                 pDuration.Value = (object?)item.DurationSeconds ?? DBNull.Value;
                 pLat.Value = (object?)item.Latitude ?? DBNull.Value;
                 pLon.Value = (object?)item.Longitude ?? DBNull.Value;
@@ -253,8 +254,8 @@ ON CONFLICT(path) DO UPDATE SET
     {
         var captureRaw = reader.GetString(4);
         DateTime capture;
-        if (DateTime.TryParse(captureRaw, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.RoundtripKind, out var parsed))
+        if (DateTime.TryParse(captureRaw, CultureInfo.InvariantCulture,
+                DateTimeStyles.RoundtripKind, out var parsed))
             capture = parsed;
         else
             capture = DateTime.Now;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using MetadataExtractor;
 using MetadataExtractor.Formats.Exif;
 using PhotoDriveViewer.Models;
-using TagLib;
 
 namespace PhotoDriveViewer.Services;
 

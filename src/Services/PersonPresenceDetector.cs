@@ -1,6 +1,3 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
 using Windows.Graphics.Imaging;
 using Windows.Media.FaceAnalysis;
 using Windows.Storage;
@@ -91,7 +88,7 @@ internal static class PersonPresenceDetector
                 return null;
 
             _detector = await FaceDetector.CreateAsync();
-            try { _detector.MinDetectableFaceSize = new Windows.Graphics.Imaging.BitmapSize { Width = 24, Height = 24 }; }
+            try { _detector.MinDetectableFaceSize = new BitmapSize { Width = 24, Height = 24 }; }
             catch { }
 
             return _detector;

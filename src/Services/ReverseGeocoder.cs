@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using PhotoDriveViewer.Localization;
-using PhotoDriveViewer.Models;
 
 namespace PhotoDriveViewer.Services;
 

@@ -19,32 +19,31 @@ internal sealed class StaWorkQueue
     public static StaWorkQueue Decode { get; } = new(
         "Decode",
         workerCount: 6,
-        priority: System.Threading.ThreadPriority.BelowNormal);
+        priority: ThreadPriority.BelowNormal);
 
     public static StaWorkQueue Detail { get; } = new(
         "Detail",
         workerCount: 2,
-        priority: System.Threading.ThreadPriority.Normal);
+        priority: ThreadPriority.Normal);
 
     public static StaWorkQueue Shell { get; } = new(
         "Shell",
         workerCount: 1,
-        priority: System.Threading.ThreadPriority.BelowNormal);
+        priority: ThreadPriority.BelowNormal);
 
     private readonly BlockingCollection<Job> _queue = new();
 
-    private StaWorkQueue(string name, int workerCount, System.Threading.ThreadPriority priority)
+    private StaWorkQueue(string name, int workerCount, ThreadPriority priority)
     {
         for (var i = 0; i < workerCount; i++)
         {
-            var index = i;
-            var thread = new System.Threading.Thread(Pump)
+            var thread = new Thread(Pump)
             {
                 IsBackground = true,
-                Name = $"PhotoDriveViewer-STA-{name}-{index}",
+                Name = $"PhotoDriveViewer-STA-{name}-{i}",
                 Priority = priority,
             };
-            thread.SetApartmentState(System.Threading.ApartmentState.STA);
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
     }
@@ -55,7 +54,7 @@ internal sealed class StaWorkQueue
         cancellationToken.ThrowIfCancellationRequested();
 
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        System.Threading.CancellationTokenRegistration reg = default;
+        CancellationTokenRegistration reg = default;
         if (cancellationToken.CanBeCanceled)
         {
             reg = cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));

@@ -1,5 +1,3 @@
-using System;
-using System.Buffers;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;

@@ -1,17 +1,10 @@
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Runtime;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using PhotoDriveViewer.Models;
-using TagLib;
 
 namespace PhotoDriveViewer.Services;
 
@@ -151,14 +144,12 @@ public sealed class ThumbnailProvider
 
             if (image is not null)
             {
-                var captured = item;
-                var size = pixelSize;
                 if (cacheInMemory)
                 {
                     Remember(key, image);
                     _ = StaWorkQueue.Decode.RunAsync(() =>
                     {
-                        ThumbnailDiskCache.TrySave(image, captured, size);
+                        ThumbnailDiskCache.TrySave(image, item, pixelSize);
                         return 0;
                     });
                 }
@@ -167,7 +158,7 @@ public sealed class ThumbnailProvider
                     await StaWorkQueue.Decode
                         .RunAsync(() =>
                         {
-                            ThumbnailDiskCache.TrySave(image, captured, size);
+                            ThumbnailDiskCache.TrySave(image, item, pixelSize);
                             return 0;
                         })
                         .ConfigureAwait(false);
@@ -342,7 +333,7 @@ public sealed class ThumbnailProvider
             var typeface = new Typeface("Segoe UI");
             var text = new FormattedText(
                 item.DurationText ?? "VIDEO",
-                System.Globalization.CultureInfo.CurrentUICulture,
+                CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight,
                 typeface,
                 Math.Max(10, size / 8.0),

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using PhotoDriveViewer.P2P.Transport;
 
 namespace PhotoDriveViewer.P2P.Protocol;
 

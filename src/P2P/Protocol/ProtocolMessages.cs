@@ -1,7 +1,5 @@
-using System.Net.Sockets;
 using System.Text.Json;
 using PhotoDriveViewer.Localization;
-using PhotoDriveViewer.P2P.Transport;
 
 namespace PhotoDriveViewer.P2P.Protocol;
 

@@ -1,4 +1,3 @@
-using PhotoDriveViewer.Models;
 using PhotoDriveViewer.P2P.Protocol;
 
 namespace PhotoDriveViewer.P2P.Receive;
